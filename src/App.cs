@@ -263,6 +263,7 @@ namespace SqlUpdate
                 System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo();
                 psi.FileName=diff.m_ScriptObject + ".html";
                 psi.RedirectStandardOutput = false;
+                psi.UseShellExecute = true;
                 System.Diagnostics.Process.Start(psi);
 
                 Console.Write("\nDo you still want to update current object to production anyway? (Y/N) ");

@@ -43,7 +43,7 @@ namespace SqlUpdate
 
         string command = osql_path;
         // -E runs osql with Windows authentication, and -i takes the script file.
-        string arguments = " -S " + scriptTo.ServerName + " -E -i \"" + scriptTo.GetFilePath() + "\"";
+        string arguments = " -S " + scriptTo.ServerName + " -d " + scriptTo.DBName + " -E -i \"" + scriptTo.GetFilePath() + "\"";
         System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(command, arguments);
         psi.RedirectStandardOutput = false;
         // Started without waiting, so osql's result is not seen here.
