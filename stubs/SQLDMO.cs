@@ -98,7 +98,7 @@ namespace SQLDMO
       get
       {
         List<Table> list = new List<Table>();
-        foreach (string name in Names("SELECT TABLE_NAME FROM information_schema.TABLES WHERE TABLE_SCHEMA=@db AND TABLE_TYPE='BASE TABLE'"))
+        foreach (string name in Query("SELECT TABLE_NAME FROM information_schema.TABLES WHERE TABLE_SCHEMA=@db AND TABLE_TYPE='BASE TABLE'", 0))
           list.Add(new Table(this, name));
         return list;
       }
@@ -109,7 +109,7 @@ namespace SQLDMO
       get
       {
         List<StoredProcedure> list = new List<StoredProcedure>();
-        foreach (string name in Names("SELECT ROUTINE_NAME FROM information_schema.ROUTINES WHERE ROUTINE_SCHEMA=@db AND ROUTINE_TYPE='PROCEDURE'"))
+        foreach (string name in Query("SELECT ROUTINE_NAME FROM information_schema.ROUTINES WHERE ROUTINE_SCHEMA=@db AND ROUTINE_TYPE='PROCEDURE'", 0))
           list.Add(new StoredProcedure(this, name));
         return list;
       }
@@ -120,15 +120,10 @@ namespace SQLDMO
       get
       {
         List<View> list = new List<View>();
-        foreach (string name in Names("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_SCHEMA=@db"))
+        foreach (string name in Query("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_SCHEMA=@db", 0))
           list.Add(new View(this, name));
         return list;
       }
-    }
-
-    private List<string> Names(string sql)
-    {
-      return server.Query(sql, Name, 0);
     }
 
     internal List<string> Query(string sql, int column)
