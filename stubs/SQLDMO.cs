@@ -54,10 +54,7 @@ namespace SQLDMO
     {
       get
       {
-        List<Database> list = new List<Database>();
-        foreach (string name in Query("SHOW DATABASES", null, 0))
-          list.Add(new Database(this, name));
-        return list;
+        return Query("SHOW DATABASES", null, 0).ConvertAll(name => new Database(this, name));
       }
     }
 
@@ -97,10 +94,7 @@ namespace SQLDMO
     {
       get
       {
-        List<Table> list = new List<Table>();
-        foreach (string name in Query("SELECT TABLE_NAME FROM information_schema.TABLES WHERE TABLE_SCHEMA=@db AND TABLE_TYPE='BASE TABLE'", 0))
-          list.Add(new Table(this, name));
-        return list;
+        return Query("SELECT TABLE_NAME FROM information_schema.TABLES WHERE TABLE_SCHEMA=@db AND TABLE_TYPE='BASE TABLE'", 0).ConvertAll(name => new Table(this, name));
       }
     }
 
@@ -108,10 +102,7 @@ namespace SQLDMO
     {
       get
       {
-        List<StoredProcedure> list = new List<StoredProcedure>();
-        foreach (string name in Query("SELECT ROUTINE_NAME FROM information_schema.ROUTINES WHERE ROUTINE_SCHEMA=@db AND ROUTINE_TYPE='PROCEDURE'", 0))
-          list.Add(new StoredProcedure(this, name));
-        return list;
+        return Query("SELECT ROUTINE_NAME FROM information_schema.ROUTINES WHERE ROUTINE_SCHEMA=@db AND ROUTINE_TYPE='PROCEDURE'", 0).ConvertAll(name => new StoredProcedure(this, name));
       }
     }
 
@@ -119,10 +110,7 @@ namespace SQLDMO
     {
       get
       {
-        List<View> list = new List<View>();
-        foreach (string name in Query("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_SCHEMA=@db", 0))
-          list.Add(new View(this, name));
-        return list;
+        return Query("SELECT TABLE_NAME FROM information_schema.VIEWS WHERE TABLE_SCHEMA=@db", 0).ConvertAll(name => new View(this, name));
       }
     }
 
