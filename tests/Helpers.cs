@@ -66,7 +66,8 @@ namespace SqlUpdate.Tests
       string stubs = AppContext.BaseDirectory;
       while (!File.Exists(Path.Combine(stubs, "stubs", "osql")))
         stubs = Path.GetDirectoryName(stubs);
-      ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "SqlUpdate"));
+      ProcessStartInfo psi = new ProcessStartInfo("dotnet");
+      psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SqlUpdate.dll"));
       foreach (string a in args)
         psi.ArgumentList.Add(a);
       psi.WorkingDirectory = dir;

@@ -76,6 +76,11 @@ namespace SqlUpdate.Tests
       Run(dir, "", name, "/sync");
       Assert.Contains("VIEW `" + name + "`", File.ReadAllText(Path.Combine(dir, "vss", "SqlScripts", "Views", "dbo." + name + ".VIW;1")));
       Assert.Contains("Synchronize (add)", Log(dir));
+
+      Exec(Prod, "ALTER VIEW " + name + " AS SELECT 2 AS two");
+      Run(dir, "", name, "/sync");
+      Assert.Contains("AS `two`", File.ReadAllText(Path.Combine(dir, "vss", "SqlScripts", "Views", "dbo." + name + ".VIW;2")));
+      Assert.Contains(name + "\t  Synchronize\n", Log(dir));
     }
 
     [Fact]
