@@ -131,6 +131,8 @@ namespace SqlUpdate
               SyncProcess sync = new SyncProcess(prodscript, vss);
               sync.Execute();
             }
+            else
+              vss.UndoCheckOut();
             WriteLog(objitem,"Synchronize");
           }
           else

@@ -46,8 +46,13 @@ namespace SqlUpdate
         string arguments = " -S " + scriptTo.ServerName + " -d " + scriptTo.DBName + " -E -i \"" + scriptTo.GetFilePath() + "\"";
         System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo(command, arguments);
         psi.RedirectStandardOutput = false;
-        // Started without waiting, so osql's result is not seen here.
-        System.Diagnostics.Process.Start(psi);
+        // osql is waited on, and an exit code other than 0 is reported as a failure.
+        using (System.Diagnostics.Process process = System.Diagnostics.Process.Start(psi))
+        {
+          process.WaitForExit();
+          if (process.ExitCode != 0)
+            throw new System.ApplicationException("osql exited with code " + process.ExitCode + ".");
+        }
       }
       catch (Exception ex)
       {

@@ -86,9 +86,13 @@ namespace SqlUpdate
 
 				ProcessStartInfo info = new ProcessStartInfo(cmd, param);
 				info.RedirectStandardOutput=false;
-				// osql is started and not waited on, so its exit code and errors are not seen
-				// here.
-				Process process = Process.Start(info);	
+				// osql is waited on, and an exit code other than 0 is reported as a failure.
+				using (Process process = Process.Start(info))
+				{
+					process.WaitForExit();
+					if (process.ExitCode!=0)
+						throw new ApplicationException("osql exited with code " + process.ExitCode + ".");
+				}
 			}
 			catch(Exception ex)
 			{

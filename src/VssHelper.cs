@@ -192,6 +192,7 @@ namespace SqlUpdate
 			}
 			catch(Exception ex)
 			{
+				this._database=null;
 				throw new ApplicationException(string.Format(CultureInfo.InvariantCulture, "Failed to open database \"{0}\".", DBPath),ex);
 			}
 
@@ -237,12 +238,12 @@ namespace SqlUpdate
 		{
 			string value=vssItemName;
 			// For "dbo.MyProc.PRC" the middle part "MyProc" is compared; with a single dot, as in
-			// "dbo.X", the compared value keeps the dot, giving ".X".
+			// "dbo.X", the part after the dot, "X".
 			int dot1=vssItemName.IndexOf("."), dot2=vssItemName.LastIndexOf(".");
 			if (dot1>=0 && dot2>dot1)
 				value = vssItemName.Substring(dot1+1, (dot2-dot1-1));
 			else if (dot1>=0)
-				value = vssItemName.Substring(dot1);
+				value = vssItemName.Substring(dot1+1);
 
 			// Case-insensitive comparison, so the caller passes the bare object name, not the
 			// decorated one.

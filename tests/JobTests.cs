@@ -114,6 +114,10 @@ namespace SqlUpdate.Tests
       Assert.Null(Body(Prod, name));
       Assert.Empty(Versions(dir, name));
       Assert.Contains(name + "\t[TestMode]  Update Success", Log(dir));
+
+      InVss("SELECT 0;");
+      Run(dir, "", name, "/sync", "/test");
+      Assert.False(File.Exists(Path.Combine(dir, "vss", "SqlScripts", "StoredProcedures", "dbo." + name + ".PRC;checkedout")));
     }
 
     [Fact]
