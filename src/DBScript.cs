@@ -21,11 +21,11 @@ namespace SqlUpdate
     private enum Db_Types {Defaults, Functions, Rules, SPs, Tables, Triggers, UDTs, Views}
 
 
-    public DBScript(string servername, string dbname, string o, string type)
+    public DBScript(string servername, string dbname, string objectname, string type)
     {
       m_servername = servername;
       m_dbname = dbname;
-      ScriptObject = o;
+      ScriptObject = objectname;
       // Scripts from different servers go into separate folders, even for the same database name.
       m_targetPath = System.IO.Path.Combine(Environment.CurrentDirectory, m_servername);
       m_type = type;

@@ -19,12 +19,12 @@ namespace SqlUpdate
 
     //by default, we should keep them the same.
     public DiffResult ResultType = DiffResult.Same;
-    public ScriptDiff(string f1, string f2, string so)
+    public ScriptDiff(string f1, string f2, string scriptobject)
     {
       file1 = f1;
       file2 = f2;
 
-      m_ScriptObject = so;    
+      m_ScriptObject = scriptobject;    
     }
 
     /// <summary>
@@ -130,29 +130,29 @@ namespace SqlUpdate
         }
 
         // The report lists file2's lines in order, with numbers. file1-only lines are slotted in
-        // before each change without numbers. nA walks file2.
-        int nA = 0;
+        // before each change without numbers. nB walks file2.
+        int nB = 0;
         for (int i = 0; i < diffs.Length; i++)
         {
           my.utils.Diff.Item it = diffs[i];
           // Copies the unchanged file2 lines that come before this change.
-          for (; nA < it.StartB && nA < bLines.Length; nA++)
-            WriteLine(nA, null, bLines[nA], sb);
+          for (; nB < it.StartB && nB < bLines.Length; nB++)
+            WriteLine(nB, null, bLines[nB], sb);
           for(int iA = 0; iA < it.deletedA; iA++)
             if (aLines[it.StartA + iA].Trim() == string.Empty)
               WriteLine(-1, "d", " ", sb);
             else
               WriteLine(-1, "d", aLines[it.StartA + iA], sb);
             
-          for(; nA < it.StartB + it.insertedB; nA++)
-            if (bLines[nA].Trim() == string.Empty)
-              WriteLine(nA, "i", " ", sb);
+          for(; nB < it.StartB + it.insertedB; nB++)
+            if (bLines[nB].Trim() == string.Empty)
+              WriteLine(nB, "i", " ", sb);
             else
-              WriteLine(nA, "i", bLines[nA], sb);          
+              WriteLine(nB, "i", bLines[nB], sb);          
         }
         // Copies the unchanged lines after the last change.
-        for (; nA < bLines.Length; nA++)
-          WriteLine(nA, null, bLines[nA], sb);
+        for (; nB < bLines.Length; nB++)
+          WriteLine(nB, null, bLines[nB], sb);
         
         sb.Append("</table>");
         HtmlFoot();

@@ -4,12 +4,12 @@ namespace SqlUpdate
 {
   public class SyncProcess : IProcess
   {
-    private DBScript script1 ;
+    private DBScript scriptFrom ;
     private VssHelper vss = null;
 
     public SyncProcess(DBScript s, VssHelper v)
     {
-      script1 = s;
+      scriptFrom = s;
       vss =v;
     }
     /// <summary>
@@ -20,7 +20,7 @@ namespace SqlUpdate
     {
       try
       {
-        System.IO.File.Copy(script1.GetFilePath(), vss.LocalFilePath, true);
+        System.IO.File.Copy(scriptFrom.GetFilePath(), vss.LocalFilePath, true);
         vss.CheckIn();                
       }
       catch (Exception ex)
