@@ -70,7 +70,6 @@ namespace SqlUpdate
       {
         if (fileobject)
         {
-          tmpstr = "";
           System.IO.StreamReader sr = new System.IO.StreamReader(filename);
           tmpstr = sr.ReadLine();
           while(tmpstr != null)
@@ -331,9 +330,7 @@ namespace SqlUpdate
       string dev_db = System.Configuration.ConfigurationSettings.AppSettings["dev_db"];
 
       // An empty type makes ScriptIt try table, stored procedure and view in turn.
-      DBScript dbs = new DBScript(dev_server, dev_db, itemname, "");
-
-      return dbs;
+      return new DBScript(dev_server, dev_db, itemname, "");
     }
 
     public static DBScript InitProdScript(string itemname)
@@ -341,9 +338,7 @@ namespace SqlUpdate
       string prod_server = System.Configuration.ConfigurationSettings.AppSettings["prod_server"];
       string prod_db = System.Configuration.ConfigurationSettings.AppSettings["prod_db"];
 
-      DBScript dbs = new DBScript(prod_server, prod_db, itemname, "");
-
-      return dbs;
+      return new DBScript(prod_server, prod_db, itemname, "");
     }
 
     public static void Usage()

@@ -173,14 +173,8 @@ namespace SqlUpdate
     /// </summary>
     public string GetServer(string file)
     {
-      string dir;
-      string filename;
-      string servername;
-      dir = System.IO.Path.GetDirectoryName(file);
-      filename = System.IO.Path.GetFileNameWithoutExtension(file);
-
-      servername = dir.Substring(dir.LastIndexOf("\\") +1);
-      return servername;
+      string dir = System.IO.Path.GetDirectoryName(file);
+      return dir.Substring(dir.LastIndexOf("\\") +1);
     }
   }
 }

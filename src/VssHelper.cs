@@ -222,7 +222,7 @@ namespace SqlUpdate
 				{
 					// Builds "a/b/Sub" from "/a/b/" by trimming slashes at both ends, so a leading
 					// "$/" root becomes "$".
-					string newpath=path.Trim(new char[]{'/'}) + "/" + i.Name.ToString();
+					string newpath=path.Trim(new char[]{'/'}) + "/" + i.Name;
 					RecursiveGetVss_Item(newpath,itemname);
 				}
 				if(i.Type==(int)VSSItemType.VSSITEM_FILE && IsMatch(i.Name,  itemname)) 
